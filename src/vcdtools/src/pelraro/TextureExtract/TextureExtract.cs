@@ -1103,8 +1103,8 @@ namespace pelraro.TextureExtract
         /// <param name="outputDir">输出目录</param>
         public static void ExtractToFile(string mldFileName, string outputDir)
         {
-            if (!outputDir.EndsWith(@"\"))
-                outputDir += @"\";
+            if (!outputDir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                outputDir += System.IO.Path.DirectorySeparatorChar;
 
             TextureFile mldFile = new TextureFile();
             mldFile.LoadFile(mldFileName);
@@ -1126,7 +1126,11 @@ namespace pelraro.TextureExtract
                 System.Drawing.Bitmap bitMap = new System.Drawing.Bitmap(memStream);
 
                 if (thisImage.useAlpha)
+                {
+                    // libgdiplus keys a 24-bit bitmap's black to opaque white: key a 32-bit copy
+                    bitMap = new System.Drawing.Bitmap(bitMap);
                     bitMap.MakeTransparent(System.Drawing.Color.Black);
+                }
                 
 
                 string path = outputDir + System.IO.Path.GetFileNameWithoutExtension(tempImage.fileName) + ".png";
@@ -1157,7 +1161,11 @@ namespace pelraro.TextureExtract
                 System.Drawing.Bitmap bitMap = new System.Drawing.Bitmap(memStream);
 
                 if (thisImage.useAlpha)
+                {
+                    // libgdiplus keys a 24-bit bitmap's black to opaque white: key a 32-bit copy
+                    bitMap = new System.Drawing.Bitmap(bitMap);
                     bitMap.MakeTransparent(System.Drawing.Color.Black);
+                }
 
                 result.Add(bitMap);
             }
