@@ -180,6 +180,17 @@ namespace pelraro.TextureExtract.Tests
             Assert.Equal(new[] { 1, 2, 11, 13 }, new[] { Rgb(bmp, 0, 1), Rgb(bmp, 1, 0), Rgb(bmp, 3, 1), Rgb(bmp, 2, 3) }.Select(c => c >> 3));
         }
 
+        [Theory]
+        [InlineData(4, 2)]
+        [InlineData(2, 8)]
+        public void TwiddledRectangleIsARunOfTwiddledSquares(int width, int height)
+        {
+            BitmapFile bmp = Image(PVRPixelFormat.RGB565, PVRTextureType.TwiddledRectangle, width, height, Words(Enumerable.Range(0, width * height).ToArray())).ConvertToBMP();
+
+            // The last 2x2 square holds the last four pixels of the data.
+            Assert.Equal(new[] { width * height - 4, width * height - 1 }, new[] { Rgb(bmp, width - 2, height - 2), Rgb(bmp, width - 1, height - 1) }.Select(c => c >> 3));
+        }
+
         [Fact]
         public void RectanglePixelsAreInRowOrder()
         {
@@ -209,14 +220,16 @@ namespace pelraro.TextureExtract.Tests
             Assert.Equal(new[] { 0xF80000, 0x00FC00, 0xF8, 0xF8FCF8 }, new[] { Rgb(bmp, 0, 0), Rgb(bmp, 0, 1), Rgb(bmp, 1, 0), Rgb(bmp, 1, 1) });
         }
 
-        [Fact]
-        public void SmallVqReadsItsIndicesAfterTheSmallCodeBook()
+        [Theory]
+        [InlineData(PVRTextureType.SmallVQ, 128)]
+        [InlineData(PVRTextureType.SmallVQMipMap, 128 + 22)]    // the 1x1 to 8x8 levels take 22 indices
+        public void SmallVqReadsItsIndicesAfterTheSmallCodeBook(PVRTextureType type, int indices)
         {
-            byte[] data = new byte[128 + 64];
+            byte[] data = new byte[indices + 64];
             Words(0xF800, 0x07E0, 0x001F, 0xFFFF).CopyTo(data, 8);
-            data[128 + 1] = 1;
+            data[indices + 1] = 1;
 
-            BitmapFile bmp = Image(PVRPixelFormat.RGB565, PVRTextureType.SmallVQ, 16, 16, data).ConvertToBMP();
+            BitmapFile bmp = Image(PVRPixelFormat.RGB565, type, 16, 16, data).ConvertToBMP();
 
             Assert.Equal(new[] { 0, 0xF80000, 0xF8FCF8 }, new[] { Rgb(bmp, 0, 0), Rgb(bmp, 0, 2), Rgb(bmp, 1, 3) });
         }
@@ -248,8 +261,11 @@ namespace pelraro.TextureExtract.Tests
         public void LoadFromFileReadsAPvrFile()
         {
             PVRImage image = new PVRImage(null);
+            string path = Write("one.pvr", opaqueTexture);
 
-            Assert.True(image.LoadFromFile(Write("one.pvr", opaqueTexture)));
+            // Another reader has the file open.
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.True(image.LoadFromFile(path));
             Assert.Equal(new object[] { 0x1234u, 16u, PVRPixelFormat.RGB565, PVRTextureType.Twiddled, (ushort)2, (ushort)2 },
                 new object[] { image.globalIndex, image.dataSize, image.pixelFormat, image.textureType, image.width, image.height });
             Assert.Equal(opaqueTexture.Skip(32), image.pixelData);

@@ -243,7 +243,7 @@ namespace pelraro.TextureExtract
                     DecodeSmallVQ(output, 128);
                     break;
                 case PVRTextureType.SmallVQMipMap:
-                    DecodeSmallVQ(output, 128 + calc_n(this.width / 2) / 2);
+                    DecodeSmallVQ(output, 128 + calc_n(this.width / 2));
                     break;
             }
 
@@ -302,6 +302,9 @@ namespace pelraro.TextureExtract
 
             pitch = ((width * 3) + 3) & ~3;
 
+            // A rectangle is a row or column of twiddled squares, one after another.
+            int size = Math.Min(width, height);
+
             for (int y = 0; y < height; y++)
             {
                 int x0 = (height - y - 1) * pitch;
@@ -309,7 +312,7 @@ namespace pelraro.TextureExtract
                 for (int x = 0; x < width; x++)
                 {
                     #region 循环体
-                    int offset = extra + (twiddletab[y] | (twiddletab[x] << 1));
+                    int offset = extra + (x / size + y / size) * size * size + (twiddletab[y % size] | (twiddletab[x % size] << 1));
 
                     // This fixes images that end prematurely.
                     if (((offset << 1) + 1) < pixelData.Length)
@@ -709,7 +712,7 @@ namespace pelraro.TextureExtract
 
         public bool LoadFromFile(string fName)
         {
-            System.IO.FileStream inFile = new System.IO.FileStream(fName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None);
+            System.IO.FileStream inFile = new System.IO.FileStream(fName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
             System.IO.BinaryReader b = new System.IO.BinaryReader(inFile, System.Text.Encoding.ASCII);
 
             bool result = LoadFromStream(b);
