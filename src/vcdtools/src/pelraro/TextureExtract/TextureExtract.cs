@@ -295,7 +295,7 @@ namespace pelraro.TextureExtract
             SHIFTTBL table = new SHIFTTBL();
             int pitch = 0;
 
-            if (((int)pixelFormat) <= 2)
+            if (pixelFormat <= PVRPixelFormat.ARGB4444)
             {
                 table = shifttbl[(int)pixelFormat];
             }
@@ -332,7 +332,7 @@ namespace pelraro.TextureExtract
                         }
                         else
                         {
-                            if (((int) pixelFormat) == 0)
+                            if (pixelFormat == PVRPixelFormat.ARGB1555)
                             {
                                 byte curBit = (byte) ((color >> 15) & 0x1);
                                 bmp.buffer[x0 + 2] = (byte)(curBit * (int)((color >> table.rshift) & (int)table.rmask));
@@ -364,7 +364,7 @@ namespace pelraro.TextureExtract
             SHIFTTBL table = new SHIFTTBL();
             int pitch = 0;
 
-            if (((int)pixelFormat) <= 2)
+            if (pixelFormat <= PVRPixelFormat.ARGB4444)
             {
                 table = shifttbl[(int)pixelFormat];
             }
@@ -394,7 +394,7 @@ namespace pelraro.TextureExtract
                     }
                     else
                     {
-                        if (((int)pixelFormat) == 0)
+                        if (pixelFormat == PVRPixelFormat.ARGB1555)
                         {
                             byte curBit = (byte)((color >> 15) & 0x1);
                             bmp.buffer[toX + 2] = (byte)(curBit * (int)((color >> table.rshift) & (int)table.rmask));
@@ -429,7 +429,7 @@ namespace pelraro.TextureExtract
 
             int j = 0;
 
-            if (((int)pixelFormat) <= 2)
+            if (pixelFormat <= PVRPixelFormat.ARGB4444)
             {
                 table = shifttbl[(int)pixelFormat];
             }
@@ -455,7 +455,7 @@ namespace pelraro.TextureExtract
                 }
                 else
                 {
-                    if (((int)pixelFormat) == 0)
+                    if (pixelFormat == PVRPixelFormat.ARGB1555)
                     {
                         byte curBit = (byte)((color >> 15) & 0x1);
                         tempBuffer[j + 2] = (byte)(curBit * (int)((color >> table.rshift) & (int)table.rmask));
@@ -550,7 +550,7 @@ namespace pelraro.TextureExtract
 
             byte[] codes = new byte[4 * codesize];
 
-            if (((int)pixelFormat) <= 2)
+            if (pixelFormat <= PVRPixelFormat.ARGB4444)
             {
                 table = shifttbl[(int)pixelFormat];
             }
@@ -573,7 +573,7 @@ namespace pelraro.TextureExtract
                 }
                 else
                 {
-                    if (((int)pixelFormat) == 0)
+                    if (pixelFormat == PVRPixelFormat.ARGB1555)
                     {
                         byte curBit = (byte)((uiColor >> 15) & 0x1);
                         codes[j + 2] = (byte)(curBit * (int)((uiColor >> table.rshift) & (int)table.rmask));
