@@ -323,27 +323,27 @@ namespace pelraro.TextureExtract
 
                         if (pixelFormat == PVRPixelFormat.ARGB4444)
                         {
-                            float fA = (float)(color >> 12 & 0xf);
+                            float fA = color >> 12 & 0xf;
                             float alpha = fA / 15.0f;
 
-                            bmp.buffer[x0 + 2] = (byte)(alpha * (int)((color >> table.rshift) & (int)table.rmask));
-                            bmp.buffer[x0 + 1] = (byte)(alpha * (int)((color >> table.gshift) & (int)table.gmask));
-                            bmp.buffer[x0 + 0] = (byte)(alpha * (int)((color << table.bshift) & (int)table.bmask));
+                            bmp.buffer[x0 + 2] = (byte)(alpha * ((color >> table.rshift) & table.rmask));
+                            bmp.buffer[x0 + 1] = (byte)(alpha * ((color >> table.gshift) & table.gmask));
+                            bmp.buffer[x0 + 0] = (byte)(alpha * ((color << table.bshift) & table.bmask));
                         }
                         else
                         {
                             if (pixelFormat == PVRPixelFormat.ARGB1555)
                             {
                                 byte curBit = (byte) ((color >> 15) & 0x1);
-                                bmp.buffer[x0 + 2] = (byte)(curBit * (int)((color >> table.rshift) & (int)table.rmask));
-                                bmp.buffer[x0 + 1] = (byte)(curBit * (int)((color >> table.gshift) & (int)table.gmask));
-                                bmp.buffer[x0 + 0] = (byte)(curBit * (int)((color << table.bshift) & (int)table.bmask));
+                                bmp.buffer[x0 + 2] = (byte)(curBit * ((color >> table.rshift) & table.rmask));
+                                bmp.buffer[x0 + 1] = (byte)(curBit * ((color >> table.gshift) & table.gmask));
+                                bmp.buffer[x0 + 0] = (byte)(curBit * ((color << table.bshift) & table.bmask));
                             }
                             else
                             {
-                                bmp.buffer[x0 + 2] = (byte)((color >> table.rshift) & (int)table.rmask);
-                                bmp.buffer[x0 + 1] = (byte)((color >> table.gshift) & (int)table.gmask);
-                                bmp.buffer[x0 + 0] = (byte)((color << table.bshift) & (int)table.bmask);
+                                bmp.buffer[x0 + 2] = (byte)((color >> table.rshift) & table.rmask);
+                                bmp.buffer[x0 + 1] = (byte)((color >> table.gshift) & table.gmask);
+                                bmp.buffer[x0 + 0] = (byte)((color << table.bshift) & table.bmask);
                             }
                         }
 
@@ -385,27 +385,27 @@ namespace pelraro.TextureExtract
 
                     if (pixelFormat == PVRPixelFormat.ARGB4444)
                     {
-                        float fA = (float)(color >> 12 & 0xf);
+                        float fA = color >> 12 & 0xf;
                         float alpha = fA / 15.0f;
 
-                        bmp.buffer[toX + 2] = (byte)(alpha * (int)((color >> table.rshift) & (int)table.rmask));
-                        bmp.buffer[toX + 1] = (byte)(alpha * (int)((color >> table.gshift) & (int)table.gmask));
-                        bmp.buffer[toX + 0] = (byte)(alpha * (int)((color << table.bshift) & (int)table.bmask));
+                        bmp.buffer[toX + 2] = (byte)(alpha * ((color >> table.rshift) & table.rmask));
+                        bmp.buffer[toX + 1] = (byte)(alpha * ((color >> table.gshift) & table.gmask));
+                        bmp.buffer[toX + 0] = (byte)(alpha * ((color << table.bshift) & table.bmask));
                     }
                     else
                     {
                         if (pixelFormat == PVRPixelFormat.ARGB1555)
                         {
                             byte curBit = (byte)((color >> 15) & 0x1);
-                            bmp.buffer[toX + 2] = (byte)(curBit * (int)((color >> table.rshift) & (int)table.rmask));
-                            bmp.buffer[toX + 1] = (byte)(curBit * (int)((color >> table.gshift) & (int)table.gmask));
-                            bmp.buffer[toX + 0] = (byte)(curBit * (int)((color << table.bshift) & (int)table.bmask));
+                            bmp.buffer[toX + 2] = (byte)(curBit * ((color >> table.rshift) & table.rmask));
+                            bmp.buffer[toX + 1] = (byte)(curBit * ((color >> table.gshift) & table.gmask));
+                            bmp.buffer[toX + 0] = (byte)(curBit * ((color << table.bshift) & table.bmask));
                         }
                         else
                         {
-                            bmp.buffer[toX + 2] = (byte)((int)((color >> table.rshift) & (int)table.rmask));
-                            bmp.buffer[toX + 1] = (byte)((int)((color >> table.gshift) & (int)table.gmask));
-                            bmp.buffer[toX + 0] = (byte)((int)((color << table.bshift) & (int)table.bmask));
+                            bmp.buffer[toX + 2] = (byte)((color >> table.rshift) & table.rmask);
+                            bmp.buffer[toX + 1] = (byte)((color >> table.gshift) & table.gmask);
+                            bmp.buffer[toX + 0] = (byte)((color << table.bshift) & table.bmask);
                         }
                     }
 
@@ -441,12 +441,12 @@ namespace pelraro.TextureExtract
 
                 if (pixelFormat == PVRPixelFormat.ARGB4444)
                 {
-                    float fA = (float)(color >> 12 & 0xf);
+                    float fA = color >> 12 & 0xf;
                     float alpha = fA / 15.0f;
 
-                    byte B = (byte)(alpha * (int)((color >> table.rshift) & (int)table.rmask));
-                    byte G = (byte)(alpha * (int)((color >> table.gshift) & (int)table.gmask));
-                    byte R = (byte)(alpha * (int)((color << table.bshift) & (int)table.bmask));
+                    byte B = (byte)(alpha * ((color >> table.rshift) & table.rmask));
+                    byte G = (byte)(alpha * ((color >> table.gshift) & table.gmask));
+                    byte R = (byte)(alpha * ((color << table.bshift) & table.bmask));
 
                     tempBuffer[j + 2] = B;
                     tempBuffer[j + 1] = G;
@@ -458,15 +458,15 @@ namespace pelraro.TextureExtract
                     if (pixelFormat == PVRPixelFormat.ARGB1555)
                     {
                         byte curBit = (byte)((color >> 15) & 0x1);
-                        tempBuffer[j + 2] = (byte)(curBit * (int)((color >> table.rshift) & (int)table.rmask));
-                        tempBuffer[j + 1] = (byte)(curBit * (int)((color >> table.gshift) & (int)table.gmask));
-                        tempBuffer[j + 0] = (byte)(curBit * (int)((color << table.bshift) & (int)table.bmask));
+                        tempBuffer[j + 2] = (byte)(curBit * ((color >> table.rshift) & table.rmask));
+                        tempBuffer[j + 1] = (byte)(curBit * ((color >> table.gshift) & table.gmask));
+                        tempBuffer[j + 0] = (byte)(curBit * ((color << table.bshift) & table.bmask));
                     }
                     else
                     {
-                        tempBuffer[j + 2] = (byte)((color >> table.rshift) & (int)table.rmask);
-                        tempBuffer[j + 1] = (byte)((color >> table.gshift) & (int)table.gmask);
-                        tempBuffer[j + 0] = (byte)((color << table.bshift) & (int)table.bmask);
+                        tempBuffer[j + 2] = (byte)((color >> table.rshift) & table.rmask);
+                        tempBuffer[j + 1] = (byte)((color >> table.gshift) & table.gmask);
+                        tempBuffer[j + 0] = (byte)((color << table.bshift) & table.bmask);
                     }
                 }
 
@@ -562,12 +562,12 @@ namespace pelraro.TextureExtract
 
                 if (pixelFormat == PVRPixelFormat.ARGB4444)
                 {
-                    float fA = (float)(uiColor >> 12 & 0xf);
+                    float fA = uiColor >> 12 & 0xf;
                     float alpha = fA / 15.0f;
 
-                    codes[j + 2] = (byte) (alpha * (int)((uiColor >> table.rshift) & (int)table.rmask));
-                    codes[j + 1] = (byte) (alpha * (int)((uiColor >> table.gshift) & (int)table.gmask));
-                    codes[j] = (byte) (alpha * (int)((uiColor << table.bshift) & (int)table.bmask));
+                    codes[j + 2] = (byte) (alpha * ((uiColor >> table.rshift) & table.rmask));
+                    codes[j + 1] = (byte) (alpha * ((uiColor >> table.gshift) & table.gmask));
+                    codes[j] = (byte) (alpha * ((uiColor << table.bshift) & table.bmask));
 
 
                 }
@@ -576,15 +576,15 @@ namespace pelraro.TextureExtract
                     if (pixelFormat == PVRPixelFormat.ARGB1555)
                     {
                         byte curBit = (byte)((uiColor >> 15) & 0x1);
-                        codes[j + 2] = (byte)(curBit * (int)((uiColor >> table.rshift) & (int)table.rmask));
-                        codes[j + 1] = (byte)(curBit * (int)((uiColor >> table.gshift) & (int)table.gmask));
-                        codes[j] = (byte)(curBit * (int)((uiColor << table.bshift) & (int)table.bmask));
+                        codes[j + 2] = (byte)(curBit * ((uiColor >> table.rshift) & table.rmask));
+                        codes[j + 1] = (byte)(curBit * ((uiColor >> table.gshift) & table.gmask));
+                        codes[j] = (byte)(curBit * ((uiColor << table.bshift) & table.bmask));
                     }
                     else
                     {
-                        codes[j + 2] = (byte)((int)((uiColor >> table.rshift) & (int)table.rmask));
-                        codes[j + 1] = (byte)((int)((uiColor >> table.gshift) & (int)table.gmask));
-                        codes[j] = (byte)((int)((uiColor << table.bshift) & (int)table.bmask));
+                        codes[j + 2] = (byte)((uiColor >> table.rshift) & table.rmask);
+                        codes[j + 1] = (byte)((uiColor >> table.gshift) & table.gmask);
+                        codes[j] = (byte)((uiColor << table.bshift) & table.bmask);
                     }
                 }
 
@@ -645,8 +645,8 @@ namespace pelraro.TextureExtract
             b.Write("PVRT".ToCharArray());
             b.Write(this.dataSize);
 
-            b.Write((byte)(int)this.pixelFormat);
-            b.Write((byte)(int)this.textureType);
+            b.Write((byte)this.pixelFormat);
+            b.Write((byte)this.textureType);
 
             b.Write(this.unknown2);
 
@@ -673,8 +673,8 @@ namespace pelraro.TextureExtract
             b.Write("PVRT".ToCharArray());
             b.Write(this.dataSize);
 
-            b.Write((byte)(int)this.pixelFormat);
-            b.Write((byte)(int)this.textureType);
+            b.Write((byte)this.pixelFormat);
+            b.Write((byte)this.textureType);
 
             b.Write(this.unknown2);
 
@@ -701,8 +701,8 @@ namespace pelraro.TextureExtract
             b.Write("PVRT".ToCharArray());
             b.Write(this.dataSize);
 
-            b.Write((byte)(int)this.pixelFormat);
-            b.Write((byte)(int)this.textureType);
+            b.Write((byte)this.pixelFormat);
+            b.Write((byte)this.textureType);
 
             b.Write(this.unknown2);
 
