@@ -444,14 +444,9 @@ namespace pelraro.TextureExtract
                     float fA = color >> 12 & 0xf;
                     float alpha = fA / 15.0f;
 
-                    byte B = (byte)(alpha * ((color >> table.rshift) & table.rmask));
-                    byte G = (byte)(alpha * ((color >> table.gshift) & table.gmask));
-                    byte R = (byte)(alpha * ((color << table.bshift) & table.bmask));
-
-                    tempBuffer[j + 2] = B;
-                    tempBuffer[j + 1] = G;
-                    tempBuffer[j + 0] = R;
-
+                    tempBuffer[j + 2] = (byte)(alpha * ((color >> table.rshift) & table.rmask));
+                    tempBuffer[j + 1] = (byte)(alpha * ((color >> table.gshift) & table.gmask));
+                    tempBuffer[j + 0] = (byte)(alpha * ((color << table.bshift) & table.bmask));
                 }
                 else
                 {
