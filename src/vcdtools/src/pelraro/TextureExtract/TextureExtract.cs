@@ -112,11 +112,11 @@ namespace pelraro.TextureExtract
         };
 
         /// <summary>
-        /// Calculate n from the minimum size
+        /// Offset, in texels, of the largest level of a mipmap of side n: it follows the smaller levels
         /// </summary>
         /// <param name="n"></param>
         /// <returns></returns>
-        private int calc_n(int n)
+        private int MipMapOffset(int n)
         {
             int s = 1;
             
@@ -213,25 +213,25 @@ namespace pelraro.TextureExtract
                     DecodeTwiddled(output, 0);
                     break;
                 case PVRTextureType.TwiddledMipMap:
-                    DecodeTwiddled(output, calc_n(this.width));
+                    DecodeTwiddled(output, MipMapOffset(this.width));
                     break;
                 case PVRTextureType.VQ:
                     DecodeTwiddledVQ(output, 2048);
                     break;
                 case PVRTextureType.VQMipMap:
-                    DecodeTwiddledVQ(output, 2048 + calc_n(this.width / 2));
+                    DecodeTwiddledVQ(output, 2048 + MipMapOffset(this.width / 2));
                     break;
                 case PVRTextureType.Palettized4:
                     DecodeTwiddled(output, 0);
                     break;
                 case PVRTextureType.Palettized4MipMap:
-                    DecodeTwiddled(output, calc_n(this.width) / 2);
+                    DecodeTwiddled(output, MipMapOffset(this.width) / 2);
                     break;
                 case PVRTextureType.Palettized8:
                     DecodeTwiddled(output, 0);
                     break;
                 case PVRTextureType.Palettized8MipMap:
-                    DecodeTwiddled(output, calc_n(this.width));
+                    DecodeTwiddled(output, MipMapOffset(this.width));
                     break;
                 case PVRTextureType.Rectangle:
                     DecodeRectangle(output);
@@ -243,7 +243,7 @@ namespace pelraro.TextureExtract
                     DecodeSmallVQ(output, 128);
                     break;
                 case PVRTextureType.SmallVQMipMap:
-                    DecodeSmallVQ(output, 128 + calc_n(this.width / 2));
+                    DecodeSmallVQ(output, 128 + MipMapOffset(this.width / 2));
                     break;
             }
 
@@ -524,7 +524,7 @@ namespace pelraro.TextureExtract
             {
                 if (extra > 128)
                 {
-                    extra = 512 + calc_n(width / 2);
+                    extra = 512 + MipMapOffset(width / 2);
                     codesize = 512;
                 }
                 else
