@@ -60,7 +60,7 @@ namespace pelraro.TextureExtract
         }
 
         /// <summary>
-        /// Shift SHIFTTBL
+        /// Shifts and masks of the colour channels of a pixel format
         /// </summary>
         private class SHIFTTBL
         {
@@ -74,7 +74,7 @@ namespace pelraro.TextureExtract
             public int amask;
 
             /// <summary>
-            /// SHIFETBL Default constructor
+            /// SHIFTTBL Default constructor
             /// </summary>
             public SHIFTTBL()
             {
@@ -136,7 +136,7 @@ namespace pelraro.TextureExtract
         int[] twiddletab = new int[1024];
 
         /// <summary>
-        /// Shift SHIFTTBL
+        /// Shifts and masks of each 16-bit pixel format, indexed by PVRPixelFormat
         /// </summary>
         SHIFTTBL[] shifttbl;
 
