@@ -939,7 +939,7 @@ namespace pelraro.TextureExtract
 
             while ((index = fileContStr.IndexOf("GBIX", index)) != -1)
             {
-                PVRImage tempImage = new PVRImage(@strBuilder.ToString() + "-" + imageIndex++ + ".pvr");
+                PVRImage tempImage = new PVRImage(strBuilder.ToString() + "-" + imageIndex++ + ".pvr");
                 tempImage.offset = (ulong)index;
                 if (fileContStr.Length - index < 32)
                     throw new System.IO.InvalidDataException("Texture header extends past the end of the file.");
